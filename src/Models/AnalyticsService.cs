@@ -1,0 +1,6 @@
+namespace MFS_Companion.Models
+{
+    class AnalyticsService
+    {
+    }
+}
