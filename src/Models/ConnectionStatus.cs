@@ -1,0 +1,9 @@
+namespace MFS_Companion.Models
+{
+    enum ConnectionStatus
+    {
+        waitingForConnections,
+        connected,
+        disconnected
+    }
+}

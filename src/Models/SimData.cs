@@ -1,0 +1,8 @@
+namespace MFS_Companion.Models
+{
+    class SimData
+    {
+        public double latitude;
+        public double longitude;
+    }
+}
