@@ -17,8 +17,9 @@ using Xunit;
 
 namespace MFS_Companion.Tests
 {
-    public class TCPServerTests
+    public class TCPServerTests : IDisposable
     {
+        private TCPServer server;
         private static readonly StringWriter console = new StringWriter();
         private readonly BlockingCollection<ConnectionStatus> statuses = new BlockingCollection<ConnectionStatus>();
 
@@ -27,13 +28,17 @@ namespace MFS_Companion.Tests
             Console.SetOut(TextWriter.Synchronized(console));
         }
 
-        private TCPServer startServer(int port)
+        private void startServer(int port)
         {
-            var server = new TCPServer { ipAddress = "127.0.0.1" };
+            server = new TCPServer { ipAddress = "127.0.0.1" };
             server.ConnectionStatusChanged += (sender, status) => statuses.Add(status);
             server.setPort(port);
             waitFor(ConnectionStatus.waitingForConnections);
-            return server;
+        }
+
+        public void Dispose()
+        {
+            server?.disconnect();
         }
 
         private void waitFor(ConnectionStatus expected)
@@ -49,7 +54,7 @@ namespace MFS_Companion.Tests
         [Fact]
         public void StartServesOnTheDefaultPortAndGivesTheConnectionData()
         {
-            var server = new TCPServer();
+            server = new TCPServer();
             Assert.NotEmpty(server.ipList);
             Assert.All(server.ipList, ip => Assert.False(ip.ToString().StartsWith("127.") || ip.ToString().StartsWith("169.254.")));
             Assert.Equal(server.ipList[0].ToString(), server.ipAddress);
@@ -57,68 +62,47 @@ namespace MFS_Companion.Tests
             server.ipAddress = "127.0.0.1";
             server.ConnectionStatusChanged += (sender, status) => statuses.Add(status);
             server.connect();
-            try
+            waitFor(ConnectionStatus.waitingForConnections);
+            var data = JObject.Parse(server.generateQRCodeConnectionData());
+            Assert.Equal("ws://127.0.0.1", (string)data["url"]);
+            Assert.Equal("5012", (string)data["port"]);
+            Assert.NotNull(data["pin"]);
+            Assert.NotNull(data["token"]);
+            using (new TcpClient("127.0.0.1", TCPServer.defaultPort))
             {
-                waitFor(ConnectionStatus.waitingForConnections);
-                var data = JObject.Parse(server.generateQRCodeConnectionData());
-                Assert.Equal("ws://127.0.0.1", (string)data["url"]);
-                Assert.Equal("5012", (string)data["port"]);
-                Assert.NotNull(data["pin"]);
-                Assert.NotNull(data["token"]);
-                using (new TcpClient("127.0.0.1", TCPServer.defaultPort))
-                {
-                    waitFor(ConnectionStatus.connected);
-                }
-            }
-            finally
-            {
-                server.disconnect();
+                waitFor(ConnectionStatus.connected);
             }
         }
 
         [Fact]
         public void AnAddressPastTheListIsIgnoredAndANewPortServesThere()
         {
-            var server = startServer(5021);
-            try
-            {
-                server.selectIP_atIndex(server.ipList.Count);
-                Assert.Equal("127.0.0.1", server.ipAddress);
-                new TcpClient("127.0.0.1", 5021).Close();
+            startServer(5021);
+            server.selectIP_atIndex(server.ipList.Count);
+            Assert.Equal("127.0.0.1", server.ipAddress);
+            new TcpClient("127.0.0.1", 5021).Close();
 
-                server.setPort(5022);
-                Assert.Equal("5022", (string)JObject.Parse(server.generateQRCodeConnectionData())["port"]);
-                new TcpClient("127.0.0.1", 5022).Close();
-                Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 5021));
-            }
-            finally
-            {
-                server.disconnect();
-            }
+            server.setPort(5022);
+            Assert.Equal("5022", (string)JObject.Parse(server.generateQRCodeConnectionData())["port"]);
+            new TcpClient("127.0.0.1", 5022).Close();
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 5021));
         }
 
         [Fact]
         public void APhoneHandshakesAndItsTextFramesArePrinted()
         {
-            var server = startServer(5031);
-            try
+            startServer(5031);
+            using (var phone = new PhoneClient(5031))
             {
-                using (var phone = new PhoneClient(5031))
-                {
-                    var response = phone.handshake();
-                    Assert.StartsWith("HTTP/1.1 101", response);
-                    Assert.Contains("Sec-WebSocket-Accept: s3pPLMBiTxaQ9kYGzzhZRbK+xOo=", response);
+                var response = phone.handshake();
+                Assert.StartsWith("HTTP/1.1 101", response);
+                Assert.Contains("Sec-WebSocket-Accept: s3pPLMBiTxaQ9kYGzzhZRbK+xOo=", response);
 
-                    phone.send(PhoneClient.maskedText("hello from the phone"));
-                    phone.send(new byte[] { 0x88, 0x80, 1, 2, 3, 4 });
-                    waitFor(ConnectionStatus.disconnected);
-                }
-                Assert.Contains("hello from the phone", console.ToString());
+                phone.send(PhoneClient.maskedText("hello from the phone"));
+                phone.send(new byte[] { 0x88, 0x80, 1, 2, 3, 4 });
+                waitFor(ConnectionStatus.disconnected);
             }
-            finally
-            {
-                server.disconnect();
-            }
+            Assert.Contains("hello from the phone", console.ToString());
         }
 
         [Theory]
@@ -130,52 +114,38 @@ namespace MFS_Companion.Tests
         [InlineData(null)]
         public void AClientEndsOnTheDisconnectionStringAClosedSocketOrABrokenFrameAndTheServerWaitsForTheNext(byte[] frame)
         {
-            var server = startServer(5032);
-            try
+            startServer(5032);
+            using (var phone = new PhoneClient(5032))
             {
-                using (var phone = new PhoneClient(5032))
+                phone.handshake();
+                if (frame == null)
                 {
-                    phone.handshake();
-                    if (frame == null)
-                    {
-                        phone.tcp.Close();
-                    }
-                    else
-                    {
-                        phone.send(frame);
-                    }
-                    waitFor(ConnectionStatus.disconnected);
-                    waitFor(ConnectionStatus.waitingForConnections);
+                    phone.tcp.Close();
                 }
-            }
-            finally
-            {
-                server.disconnect();
+                else
+                {
+                    phone.send(frame);
+                }
+                waitFor(ConnectionStatus.disconnected);
+                waitFor(ConnectionStatus.waitingForConnections);
             }
         }
 
         [Fact]
         public void APositionUpdateSendsTheNearbyAirportsNearestFirstAndTheClosest()
         {
-            var server = startServer(5041);
-            try
+            startServer(5041);
+            using (var phone = new PhoneClient(5041))
             {
-                using (var phone = new PhoneClient(5041))
-                {
-                    phone.handshake();
-                    var simData = new SimData { latitude = 51.47, longitude = -0.46 };
-                    server.updateClientSimulation(ref simData);
+                phone.handshake();
+                var simData = new SimData { latitude = 51.47, longitude = -0.46 };
+                server.updateClientSimulation(ref simData);
 
-                    var sent = JObject.Parse(phone.readFrame());
-                    Assert.Equal(new[] { "EGLL", "EGLC", "EGKK", "EGGW", "EGSS" }, sent["nearAirports"].Select(airport => (string)airport["icao"]));
-                    Assert.Equal("EGLL", (string)sent["closestAirport"]["icao"]);
-                    Assert.Equal(51.47, (double)sent["latitude"]);
-                    Assert.Equal(JsonConvert.SerializeObject(server.simDataSent.Single()), sent.ToString(Formatting.None));
-                }
-            }
-            finally
-            {
-                server.disconnect();
+                var sent = JObject.Parse(phone.readFrame());
+                Assert.Equal(new[] { "EGLL", "EGLC", "EGKK", "EGGW", "EGSS" }, sent["nearAirports"].Select(airport => (string)airport["icao"]));
+                Assert.Equal("EGLL", (string)sent["closestAirport"]["icao"]);
+                Assert.Equal(51.47, (double)sent["latitude"]);
+                Assert.Equal(JsonConvert.SerializeObject(server.simDataSent.Single()), sent.ToString(Formatting.None));
             }
         }
 
@@ -192,52 +162,38 @@ namespace MFS_Companion.Tests
         [Fact]
         public void ALongResponseIsSentWithTheSixtyFourBitLength()
         {
-            var server = startServer(5042);
-            try
+            startServer(5042);
+            using (var phone = new PhoneClient(5042))
             {
-                using (var phone = new PhoneClient(5042))
-                {
-                    phone.handshake();
-                    var airports = Enumerable.Range(0, 1000).Select(i => new Airport { icao = "A" + i, name = new string('x', 80) }).ToList();
-                    var response = new ServerSimulationResponse(airports, new SimData(), null);
-                    server.updateClientSimulation(ref response);
+                phone.handshake();
+                var airports = Enumerable.Range(0, 1000).Select(i => new Airport { icao = "A" + i, name = new string('x', 80) }).ToList();
+                var response = new ServerSimulationResponse(airports, new SimData(), null);
+                server.updateClientSimulation(ref response);
 
-                    Assert.Equal(JsonConvert.SerializeObject(response), phone.readFrame());
-                    Assert.Equal(127, phone.lengthCode);
-                }
-            }
-            finally
-            {
-                server.disconnect();
+                Assert.Equal(JsonConvert.SerializeObject(response), phone.readFrame());
+                Assert.Equal(127, phone.lengthCode);
             }
         }
 
         [Fact]
         public void AReplaySendsOneResponseASecondThenStops()
         {
-            var server = startServer(5051);
-            try
+            startServer(5051);
+            using (var phone = new PhoneClient(5051))
             {
-                using (var phone = new PhoneClient(5051))
-                {
-                    phone.handshake();
-                    var recorded = JsonConvert.DeserializeObject<List<ServerSimulationResponse>>(
-                        "[{\"nearAirports\":[],\"closestAirport\":null,\"latitude\":40.6,\"longitude\":-73.8},{\"latitude\":41.5,\"longitude\":-74.0}]");
-                    server.broadcastData(recorded);
+                phone.handshake();
+                var recorded = JsonConvert.DeserializeObject<List<ServerSimulationResponse>>(
+                    "[{\"nearAirports\":[],\"closestAirport\":null,\"latitude\":40.6,\"longitude\":-73.8},{\"latitude\":41.5,\"longitude\":-74.0}]");
+                server.broadcastData(recorded);
 
-                    Assert.Equal(40.6, (double)JObject.Parse(phone.readFrame())["latitude"]);
-                    var stopwatch = Stopwatch.StartNew();
-                    Assert.Equal(41.5, (double)JObject.Parse(phone.readFrame())["latitude"]);
-                    Assert.InRange(stopwatch.ElapsedMilliseconds, 800, 1500);
+                Assert.Equal(40.6, (double)JObject.Parse(phone.readFrame())["latitude"]);
+                var stopwatch = Stopwatch.StartNew();
+                Assert.Equal(41.5, (double)JObject.Parse(phone.readFrame())["latitude"]);
+                Assert.InRange(stopwatch.ElapsedMilliseconds, 800, 1500);
 
-                    Thread.Sleep(1500);
-                    Assert.Equal(0, phone.tcp.Available);
-                    Assert.Equal(2, server.simDataSent.Count);
-                }
-            }
-            finally
-            {
-                server.disconnect();
+                Thread.Sleep(1500);
+                Assert.Equal(0, phone.tcp.Available);
+                Assert.Equal(2, server.simDataSent.Count);
             }
         }
 
