@@ -306,19 +306,26 @@ namespace MFS_Companion
 
         private void writeToStream(string message)
         {
+            // Keep the client and its stream so that the read loop clearing them can't break this write
+            var currentClient = client;
+            var currentStream = connectionStream;
             try
             {
-                if (isConnected)
+                if (currentClient != null && currentClient.Connected && currentStream != null)
                 {
                     //The message should go through a websocket encoder; After that then send will happen
                     byte[] simulationData = EncodeMessageToSend(message);
-                    connectionStream.Write(simulationData, 0, simulationData.Length);
+                    // Each update writes on its own thread: one frame at a time
+                    lock (currentStream)
+                    {
+                        currentStream.Write(simulationData, 0, simulationData.Length);
+                    }
                 }
             }
             catch (Exception ex)
             {
                 ExceptionService.register(ex);
-                client?.Close();
+                currentClient?.Close();
                 startListening();
             }
         }
@@ -525,6 +532,9 @@ namespace MFS_Companion
 
         public void broadcastData(List<ServerSimulationResponse> dataToBroadcast)
         {
+            // Stop a replay that is still running
+            timer?.Change(Timeout.Infinite, Timeout.Infinite);
+            currentMockIndex = 0;
             simDataMocked = dataToBroadcast;
 
             timer = new System.Threading.Timer(new TimerCallback(timerCallback), null, 0, 1000);
