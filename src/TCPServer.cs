@@ -551,8 +551,7 @@ namespace MFS_Companion
             }
             Console.WriteLine("Will send mock data");
 
-            ServerSimulationResponse nonDecompiled = simDataMocked[currentMockIndex];
-            var mock = new ServerSimulationResponse((SimData)nonDecompiled);
+            var mock = new ServerSimulationResponse(simDataMocked[currentMockIndex]);
 
             updateClientSimulation(ref mock);
             currentMockIndex++;
