@@ -50,7 +50,7 @@ namespace MFS_Companion
                     var addr = ua.Address;
                     if (addr == null) continue;
                     if (addr.AddressFamily != AddressFamily.InterNetwork) continue;
-                    if (System.Net.IPAddress.IsLoopback(addr)) continue;
+                    if (IPAddress.IsLoopback(addr)) continue;
 
                     // Skip APIPA (169.254.x.x)
                     var ip = addr.ToString();
@@ -255,7 +255,7 @@ namespace MFS_Companion
             int indexStartRawData = -1;
             int length = bytesRaw.Length;
 
-            frame[0] = (byte)129;
+            frame[0] = 129;
             if (length <= 125)
             {
                 frame[1] = (byte)length;
@@ -263,14 +263,14 @@ namespace MFS_Companion
             }
             else if (length >= 126 && length <= 65535)
             {
-                frame[1] = (byte)126;
+                frame[1] = 126;
                 frame[2] = (byte)((length >> 8) & 255);
                 frame[3] = (byte)(length & 255);
                 indexStartRawData = 4;
             }
             else
             {
-                frame[1] = (byte)127;
+                frame[1] = 127;
                 frame[2] = 0;
                 frame[3] = 0;
                 frame[4] = 0;
