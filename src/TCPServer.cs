@@ -226,8 +226,7 @@ namespace MFS_Companion
             }
 
             var simulationAsJSON = JsonConvert.SerializeObject(response);
-            Thread obj = new Thread(() => writeToStream(simulationAsJSON));
-            obj.Start();
+            new Thread(() => writeToStream(simulationAsJSON)).Start();
         }
 
         public void updateClientSimulation(ref ServerSimulationResponse simulationData)
@@ -239,8 +238,7 @@ namespace MFS_Companion
             }
 
             var simulationAsJSON = JsonConvert.SerializeObject(simulationData);
-            Thread obj = new Thread(() => writeToStream(simulationAsJSON));
-            obj.Start();
+            new Thread(() => writeToStream(simulationAsJSON)).Start();
         }
 
         /// <summary>
